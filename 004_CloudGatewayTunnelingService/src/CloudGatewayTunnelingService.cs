@@ -1,0 +1,146 @@
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Cloud_Gateway_Assistant.CloudGateway;
+using Cloud_Gateway_Assistant.SSHTunnel;
+using Cloud_Gateway_Assistant;
+using Renci.SshNet;
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+public class CloudGatewayTunnelingService : BackgroundService
+{
+    private SshClient? datevConnectTunnel;
+    private readonly CloudGatewayStatus _cloudGatewayStatus = new CloudGatewayStatus();
+    private readonly Logger pelvelioLogger = new Logger();
+    public enum TunnelType
+    {
+        SqlProxy = 10,
+        DatevConnectProxy = 20
+    }
+
+    protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+    {
+        pelvelioLogger.appName = "TunnelingService";
+        pelvelioLogger.WriteToFile("Starting Tunneling Service");
+
+        while (!stoppingToken.IsCancellationRequested)
+        {
+            try
+            {
+                // Null and disconnected both count as down, so the first pass and every dropped
+                // connection trigger a reconnect.
+                if (datevConnectTunnel?.IsConnected != true)
+                {
+                    pelvelioLogger.WriteToFile("DATEVconnect API Tunnel not connected, trying to connect...");
+                    // A failed attempt may leave this null; the next pass one minute later tries
+                    // again.
+                    datevConnectTunnel = await connectTunnel(TunnelType.DatevConnectProxy);
+
+                    if (datevConnectTunnel?.IsConnected == true)
+                    {
+                        pelvelioLogger.WriteToFile("DATEVconnect API Tunnel is successfully connected");
+                    }
+                    else
+                    {
+                        pelvelioLogger.WriteToFile("DATEVconnect API Tunnel is not connected");
+                    }
+                    pelvelioLogger.WriteToFile("--------------------------------------");
+                }
+                else
+                {
+                    pelvelioLogger.WriteToFile("DATEVconnect API Tunnel is still connected...");
+                }
+            }
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+            {
+                pelvelioLogger.WriteToFile("Tunneling Service is stopping...");
+                break;
+            }
+            catch (Exception ex)
+            {
+                // Errors are logged and swallowed so one failed attempt never stops the service.
+                pelvelioLogger.WriteToFile($"Fataler Fehler im Service: {ex}");
+            }
+
+            try
+            {
+                // Passing the token makes shutdown interrupt the one-minute wait instead of
+                // waiting it out.
+                await Task.Delay(TimeSpan.FromMinutes(1), stoppingToken);
+            }
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+            {
+                pelvelioLogger.WriteToFile("Tunneling Service stopped.");
+                break;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Returns null when the gateway gives no settings; otherwise returns whatever the tunnel
+    /// manager creates, connected or not.
+    /// </summary>
+    protected async Task<SshClient?> connectTunnel(TunnelType type)
+    {
+        pelvelioLogger.WriteToFile("Getting Tunnel Parameters for Tunnel...");
+        var tunnelManager = new CloudGatewayTunnelManager();
+        CloudGatewayTunnelConnectionParameter? tunnelSettings = null;
+        int localPort = 0;
+        // Default forward target; the DATEVconnect case replaces it with the address from the
+        // gateway.
+        string localHost = "127.0.0.1";
+
+        
+        switch(type)
+        {
+            case TunnelType.SqlProxy:
+                tunnelSettings = await tunnelManager.GetSqlTunnelParametersAsync();
+                localPort = 58458;
+                break;
+            case TunnelType.DatevConnectProxy:
+                tunnelSettings = await tunnelManager.GetHttpTunnelParametersAsync();
+                localPort = await tunnelManager.GetHttpTunnelLocalForwardPort();
+                localHost = await tunnelManager.GetHttpTunnelLocalForwardAddress();
+                break;
+        };
+
+       
+
+        if (tunnelSettings == null)
+        {
+            pelvelioLogger.WriteToFile("Error, could not retrieve Connection Settings...");
+            return null;
+        }
+
+        var connectionParameter = new SshTunnelSettings()
+        {
+            Host = tunnelSettings.PublicIp,
+            Port = tunnelSettings.ConnectionPort,
+            Username = tunnelSettings.Username,
+            Password = tunnelSettings.Password,
+            LocalPort = localPort,
+            RemotePort = tunnelSettings.Port,
+            ForwardingHost = localHost
+        };
+
+        pelvelioLogger.WriteToFile($"Local Port: {localPort}");
+        pelvelioLogger.WriteToFile($"Local Host: {localHost}");
+
+        pelvelioLogger.WriteToFile($"Got Connection Settings. Port on Remote: {tunnelSettings.Port}");
+
+        if (localHost != "127.0.0.1")
+        {
+            string message = "Remote Host for DATEVconnect specified: " + localHost + ", Port: " + localPort.ToString();
+            await _cloudGatewayStatus.SendClientLogEntryAsync(message);
+        }
+
+        var manager = new SshTunnelManager();
+        SshClient? tunnel = manager.CreateSshTunnel(connectionParameter);
+
+        return tunnel;
+    }
+
+    
+
+}
