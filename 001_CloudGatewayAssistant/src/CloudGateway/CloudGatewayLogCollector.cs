@@ -5,7 +5,6 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using Cloud_Gateway_Assistant.Helper;
 
 namespace Cloud_Gateway_Assistant.CloudGateway
 {

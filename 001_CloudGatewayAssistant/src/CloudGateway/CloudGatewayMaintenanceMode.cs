@@ -5,7 +5,6 @@ using System;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using Cloud_Gateway_Assistant.Helper;
 
 namespace Cloud_Gateway_Assistant.CloudGateway
 {

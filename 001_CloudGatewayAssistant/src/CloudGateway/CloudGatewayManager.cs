@@ -7,7 +7,6 @@ using System.Net.Http.Headers;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading.Tasks;
-using Cloud_Gateway_Assistant.Helper;
 
 namespace Cloud_Gateway_Assistant.CloudGateway
 {
@@ -36,7 +35,7 @@ namespace Cloud_Gateway_Assistant.CloudGateway
             var proxyClientHandler = proxyManager.GetHttpClientHandler();
             httpClient = new HttpClient(proxyClientHandler)
             {
-                BaseAddress = new Uri(BaseUrl)
+                BaseAddress = new Uri(ConfigManager.Instance.GetValue("apiBaseUrl") ?? BaseUrl)
             };
             // Every request made through this client carries the key as a Bearer token.
             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);

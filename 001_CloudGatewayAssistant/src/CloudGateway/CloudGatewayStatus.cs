@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Reflection;
 using System.Threading.Tasks;
-using Cloud_Gateway_Assistant.Helper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Cloud_Gateway_Assistant.Helper;
 using Newtonsoft.Json;
 
 namespace Cloud_Gateway_Assistant.CloudGateway
