@@ -1,0 +1,81 @@
+using System.Reflection;
+using Cloud_Gateway_Assistant;
+using Cloud_Gateway_Assistant.CloudGateway;
+using Renci.SshNet;
+
+namespace CloudGateway.Tests;
+
+/// <summary>
+/// CloudGatewayTunnelingService as its host starts it, with the gateway's SSH server (openssh-server
+/// on 127.0.0.1:2222, started by stubs/start-sshd.sh).
+/// </summary>
+[Collection("StandIns")]
+public class TunnelingServiceTests
+{
+    private readonly StandInFixture _standIns;
+
+    public TunnelingServiceTests(StandInFixture standIns)
+    {
+        _standIns = standIns;
+    }
+
+    [Fact]
+    public async Task TunnelCarriesTheEchoAndANonLoopbackForwardHostIsReported()
+    {
+        int remotePort = StandInFixture.FreePort();
+        _standIns.SetGatewaySetting("tunnelRemotePort", remotePort.ToString());
+
+        await RunService(() => StandInFixture.Answers($"https://127.0.0.1:{remotePort}/datev/api/diagnostics/v1/echo"),
+            whileUp: async () => Assert.Equal(200, (await new CloudGatewayStatus().GetStatusAsync()).HttpCode));
+
+        ConfigManager.Instance.SetValue("localForwardAddress", "localhost");
+        try
+        {
+            await RunService(() => _standIns.GatewayOutputCount($"Remote Host for DATEVconnect specified: localhost, Port: {_standIns.DatevConnectPort}") == 1);
+        }
+        finally
+        {
+            ConfigManager.Instance.SetValue("localForwardAddress", "127.0.0.1");
+        }
+    }
+
+    [Fact]
+    public async Task WithoutTunnelDataNoTunnelIsMadeAndTheServiceGoesOn()
+    {
+        _standIns.SetGatewaySetting("tunnelUser", "");
+        try
+        {
+            await RunService(() =>
+            {
+                string log = string.Join("\n", Directory.GetFiles(Logger.logDirectory, "TunnelingServiceLog_*").Select(File.ReadAllText));
+                int noSettings = log.LastIndexOf("Error, could not retrieve Connection Settings...");
+                return noSettings >= 0 && log.IndexOf("DATEVconnect API Tunnel is not connected", noSettings) > 0;
+            }, expectTunnel: false);
+        }
+        finally
+        {
+            _standIns.SetGatewaySetting("tunnelUser", "cgtunnel");
+        }
+    }
+
+    private static async Task RunService(Func<bool> done, bool expectTunnel = true, Func<Task>? whileUp = null)
+    {
+        var service = new CloudGatewayTunnelingService();
+        var tunnelField = typeof(CloudGatewayTunnelingService).GetField("datevConnectTunnel", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        await service.StartAsync(CancellationToken.None);
+        try
+        {
+            StandInFixture.WaitUntil(done, 30, "Der Tunneling Service hat seinen ersten Durchlauf nicht beendet");
+            Assert.False(service.ExecuteTask!.IsCompleted);
+            Assert.Equal(expectTunnel, (tunnelField.GetValue(service) as SshClient)?.IsConnected == true);
+            if (whileUp != null)
+                await whileUp();
+        }
+        finally
+        {
+            await service.StopAsync(CancellationToken.None);
+            // The service keeps its connection when it stops; the next test needs the remote port.
+            (tunnelField.GetValue(service) as SshClient)?.Dispose();
+        }
+    }
+}
