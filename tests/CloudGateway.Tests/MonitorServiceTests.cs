@@ -29,9 +29,11 @@ public class MonitorServiceTests
         try
         {
             // The tunneling service exists but is stopped.
-            await RunFirstPass(() => _standIns.GatewayOutputCount("Version gemeldet") > 0 && File.Exists(updateFile));
+            int downloads = StandInFixture.LogCount("Updater", "[SUCCESS] Update erfolgreich heruntergeladen.");
+            await RunFirstPass(() => _standIns.GatewayOutputCount("Cloud Gateway Tunneling Service restarted!") == restartsReported + 1
+                && StandInFixture.LogCount("Updater", "[SUCCESS] Update erfolgreich heruntergeladen.") == downloads + 1);
             Assert.True(StandInFixture.IsAlive(StandInFixture.ServicePid(TunnelingService)));
-            Assert.Equal(restartsReported + 1, _standIns.GatewayOutputCount("Cloud Gateway Tunneling Service restarted!"));
+            Assert.Equal(1, _standIns.GatewayOutputCount("Version gemeldet"));
             Assert.Equal(1, _standIns.GatewayOutputCount("DATEVconnect Neustart durch Cloud Gateway initiiert: Erfolg"));
             Assert.NotEqual(datevConnectPid, StandInFixture.ServicePid("Datev.Connect.Server"));
             Assert.True(StandInFixture.IsAlive(StandInFixture.ServicePid("Datev.Connect.Server")));

@@ -97,6 +97,13 @@ public sealed class StandInFixture : IDisposable
         catch (ArgumentException) { return false; }
     }
 
+    /// <summary>How often a program (by its Logger appName) logged the text today.</summary>
+    public static int LogCount(string appName, string text)
+    {
+        string log = Path.Combine(Logger.logDirectory, $"{appName}Log_{DateTime.Now:yyyy-MM-dd}.txt");
+        return File.Exists(log) ? File.ReadAllLines(log).Count(line => line.Contains(text)) : 0;
+    }
+
     public static void KillService(string name)
     {
         int pid = ServicePid(name);

@@ -25,13 +25,16 @@ public class TunnelingServiceTests
         int remotePort = StandInFixture.FreePort();
         _standIns.SetGatewaySetting("tunnelRemotePort", remotePort.ToString());
 
-        await RunService(() => StandInFixture.Answers($"https://127.0.0.1:{remotePort}/datev/api/diagnostics/v1/echo"),
+        await RunService(() => EchoAnswersAt(remotePort),
             whileUp: async () => Assert.Equal(200, (await new CloudGatewayStatus().GetStatusAsync()).HttpCode));
 
+        remotePort = StandInFixture.FreePort();
+        _standIns.SetGatewaySetting("tunnelRemotePort", remotePort.ToString());
         ConfigManager.Instance.SetValue("localForwardAddress", "localhost");
         try
         {
-            await RunService(() => _standIns.GatewayOutputCount($"Remote Host for DATEVconnect specified: localhost, Port: {_standIns.DatevConnectPort}") == 1);
+            await RunService(() => EchoAnswersAt(remotePort)
+                && _standIns.GatewayOutputCount($"Remote Host for DATEVconnect specified: localhost, Port: {_standIns.DatevConnectPort}") == 1);
         }
         finally
         {
@@ -57,6 +60,9 @@ public class TunnelingServiceTests
             _standIns.SetGatewaySetting("tunnelUser", "cgtunnel");
         }
     }
+
+    private static bool EchoAnswersAt(int remotePort) =>
+        StandInFixture.Answers($"https://127.0.0.1:{remotePort}/datev/api/diagnostics/v1/echo");
 
     private static async Task RunService(Func<bool> done, bool expectTunnel = true, Func<Task>? whileUp = null)
     {
