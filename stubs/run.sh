@@ -4,7 +4,8 @@
 # file under the literal Windows path name that ConfigManager reads, and the "services" folder of
 # the service-manager stand-in.
 #   stubs/run.sh monitor | tunneling | downloader
-# NEWEST_VERSION sets the newest client version the gateway stand-in knows (default 1.0.1.0).
+# NEWEST_VERSION sets the newest client version the gateway stand-in knows (default 1.0.1.0);
+# UPDATE_FILE the file it hands out as the update (a missing one: its download link answers 404).
 set -e
 program=$1
 case "$program" in monitor|tunneling|downloader) ;; *) echo "usage: $0 monitor|tunneling|downloader" >&2; exit 2;; esac
@@ -60,7 +61,7 @@ dotnet "$root/stubs/GatewayStandIn/bin/Debug/net8.0/GatewayStandIn.dll" --urls "
     --consultantNumber "$consultant_number" --apiKey "$api_key" --customerName "Muster Steuerberatung GmbH" \
     --softwarePartners "Partner A,Partner B" --tunnelHost 127.0.0.1 --tunnelSshPort 2222 --tunnelUser cgtunnel \
     --tunnelPassword Tunnel-Passwort-1 --tunnelRemotePort 58500 --newestVersion "${NEWEST_VERSION:-1.0.1.0}" \
-    --updateFile "$run/gateway-update.zip" --logsFolder "$run/received-logs" &
+    --updateFile "${UPDATE_FILE:-$run/gateway-update.zip}" --logsFolder "$run/received-logs" &
 pids+=($!)
 # DATEVconnect runs as a Windows service already; started here as the service-manager stand-in does.
 sh -c "$(cat services/Datev.Connect.Server)" &

@@ -115,7 +115,7 @@ public sealed class StandInFixture : IDisposable
         }
     }
 
-    public Process StartDotnet(string dll, params string[] args)
+    private Process StartDotnet(string dll, params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         start.ArgumentList.Add(dll);
