@@ -44,8 +44,8 @@ public sealed class StandInFixture : IDisposable
         Directory.SetCurrentDirectory(RunFolder);
         File.WriteAllText(ConfigFile, "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<configuration>\n  <appSettings />\n</configuration>\n");
         using (var update = ZipFile.Open(UpdateFile, ZipArchiveMode.Create))
-            using (var writer = new StreamWriter(update.CreateEntry(UpdateContent).Open()))
-                writer.Write("1.0.1.0");
+        using (var writer = new StreamWriter(update.CreateEntry(UpdateContent).Open()))
+            writer.Write("1.0.1.0");
 
         int gatewayPort = FreePort();
         DatevConnectPort = FreePort();
@@ -77,12 +77,12 @@ public sealed class StandInFixture : IDisposable
         WaitUntil(() => Answers(GatewayUrl + "/updates/update.zip"), 30, "Gateway-Stand-in antwortet nicht");
     }
 
-    public static string BuildConfiguration =>
+    private static string BuildConfiguration =>
         typeof(StandInFixture).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()!.Configuration;
 
     private string StandInDll(string name) => Path.Combine(RepoRoot, "stubs", name, "bin", BuildConfiguration, "net8.0", name + ".dll");
 
-    public static void WriteService(string name, string command) => File.WriteAllText(Path.Combine("services", name), command);
+    private static void WriteService(string name, string command) => File.WriteAllText(Path.Combine("services", name), command);
 
     /// <summary>Process id that the service-manager stand-in recorded, or 0.</summary>
     public static int ServicePid(string name)
