@@ -59,8 +59,7 @@ public sealed class StandInFixture : IDisposable
         config.SetValue("localForwardAddress", "127.0.0.1");
         config.SetValue("localForwardPort", DatevConnectPort.ToString());
 
-        _gateway = StartDotnet(StandInDll("GatewayStandIn"),
-            "--urls", GatewayUrl, "--consultantNumber", ConsultantNumber, "--apiKey", ApiKey,
+        _gateway = StartGateway("--urls", GatewayUrl, "--consultantNumber", ConsultantNumber, "--apiKey", ApiKey,
             "--customerName", CustomerName, "--softwarePartners", "Partner A,Partner B",
             "--tunnelHost", "127.0.0.1", "--tunnelSshPort", "2222", "--tunnelUser", "cgtunnel",
             "--tunnelPassword", "Tunnel-Passwort-1", "--tunnelRemotePort", FreePort().ToString(),
@@ -97,12 +96,12 @@ public sealed class StandInFixture : IDisposable
         catch (ArgumentException) { return false; }
     }
 
-    /// <summary>How often a program (by its Logger appName) logged the text today.</summary>
-    public static int LogCount(string appName, string text)
-    {
-        string log = Path.Combine(Logger.logDirectory, $"{appName}Log_{DateTime.Now:yyyy-MM-dd}.txt");
-        return File.Exists(log) ? File.ReadAllLines(log).Count(line => line.Contains(text)) : 0;
-    }
+    /// <summary>Today's log file of a program, by its Logger appName.</summary>
+    public static string LogFile(string appName) => Path.Combine(Logger.logDirectory, $"{appName}Log_{DateTime.Now:yyyy-MM-dd}.txt");
+
+    /// <summary>How often a program logged the text today.</summary>
+    public static int LogCount(string appName, string text) =>
+        File.Exists(LogFile(appName)) ? File.ReadAllLines(LogFile(appName)).Count(line => line.Contains(text)) : 0;
 
     public static void KillService(string name)
     {
@@ -115,10 +114,10 @@ public sealed class StandInFixture : IDisposable
         }
     }
 
-    private Process StartDotnet(string dll, params string[] args)
+    private Process StartGateway(params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        start.ArgumentList.Add(dll);
+        start.ArgumentList.Add(StandInDll("GatewayStandIn"));
         foreach (string arg in args)
             start.ArgumentList.Add(arg);
         var process = Process.Start(start)!;
@@ -130,9 +129,6 @@ public sealed class StandInFixture : IDisposable
     }
 
     public int GatewayOutputCount(string text) => _gatewayOutput.Count(line => line.Contains(text));
-
-    public void WaitForGatewayOutput(string text, int count = 1, int seconds = 60) =>
-        WaitUntil(() => GatewayOutputCount(text) >= count, seconds, $"Das Gateway hat \"{text}\" nicht {count}-mal erhalten");
 
     /// <summary>Changes a setting of the gateway stand-in while it runs.</summary>
     public void SetGatewaySetting(string key, string value) => Post($"{GatewayUrl}/standin/settings?{key}={Uri.EscapeDataString(value)}");

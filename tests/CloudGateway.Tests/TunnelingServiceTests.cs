@@ -50,7 +50,7 @@ public class TunnelingServiceTests
         {
             await RunService(() =>
             {
-                string log = string.Join("\n", Directory.GetFiles(Logger.logDirectory, "TunnelingServiceLog_*").Select(File.ReadAllText));
+                string log = File.ReadAllText(StandInFixture.LogFile("TunnelingService"));
                 int noSettings = log.LastIndexOf("Error, could not retrieve Connection Settings...");
                 return noSettings >= 0 && log.IndexOf("DATEVconnect API Tunnel is not connected", noSettings) > 0;
             }, expectTunnel: false);

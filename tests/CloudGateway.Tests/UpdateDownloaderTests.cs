@@ -48,7 +48,7 @@ public class UpdateDownloaderTests
     /// <summary>Runs the downloader and gives back what it logged in this run.</summary>
     private static string RunDownloader()
     {
-        string log = Path.Combine(Logger.logDirectory, $"UpdaterLog_{DateTime.Now:yyyy-MM-dd}.txt");
+        string log = StandInFixture.LogFile("Updater");
         long logged = File.Exists(log) ? new FileInfo(log).Length : 0;
 
         using var downloader = Process.Start(Path.Combine(AppContext.BaseDirectory, "Cloud Gateway Update Downloader.exe"));
