@@ -49,7 +49,7 @@ printf '%s\n' "exec dotnet \"Cloud Gateway Tunneling Service.dll\" >> CloudGatew
 
 pids=()
 stop_all() {
-    for pid in "${pids[@]}" $(cat services/pids/* 2>/dev/null); do
+    for pid in "${pids[@]}" $(awk 1 services/pids/* 2>/dev/null); do
         pkill -P "$pid" 2>/dev/null || true
         kill "$pid" 2>/dev/null || true
     done
