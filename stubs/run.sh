@@ -57,6 +57,7 @@ stop_all() {
 trap stop_all EXIT
 
 [ "$program" = downloader ] || "$root/stubs/start-sshd.sh"
+"$root/stubs/trust-datevconnect.sh"
 dotnet "$root/stubs/GatewayStandIn/bin/Debug/net8.0/GatewayStandIn.dll" --urls "http://127.0.0.1:$gateway_port" \
     --consultantNumber "$consultant_number" --apiKey "$api_key" --customerName "Muster Steuerberatung GmbH" \
     --softwarePartners "Partner A,Partner B" --tunnelHost 127.0.0.1 --tunnelSshPort 2222 --tunnelUser cgtunnel \

@@ -1,16 +1,17 @@
 // Stand-in for the DATEVconnect server that DATEVconnectService calls at
-// localForwardAddress:localForwardPort. HTTPS with a self-signed certificate made at start, no NTLM.
+// localForwardAddress:localForwardPort. HTTPS with the self-signed certificate beside it (for localhost
+// and 127.0.0.1; stubs/trust-datevconnect.sh makes this machine trust it), no NTLM.
 // It holds the IAM groups and users; --currentUserIsAdmin (also POST /standin/settings?key=value)
 // decides whether users/me carries an administrator entitlement.
 using System.Collections.Concurrent;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
-builder.WebHost.ConfigureKestrel(options => options.ConfigureHttpsDefaults(https => https.ServerCertificate = CreateCertificate()));
+builder.WebHost.ConfigureKestrel(options => options.ConfigureHttpsDefaults(https => https.ServerCertificate = X509Certificate2.CreateFromPemFile(
+    Path.Combine(AppContext.BaseDirectory, "datevconnect-certificate.pem"), Path.Combine(AppContext.BaseDirectory, "datevconnect-private-key.pem"))));
 var app = builder.Build();
 
 var overrides = new ConcurrentDictionary<string, string>();
@@ -77,11 +78,3 @@ app.MapPost("/standin/settings", (HttpRequest request) =>
 });
 
 app.Run();
-
-static X509Certificate2 CreateCertificate()
-{
-    using var key = RSA.Create(2048);
-    var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-    using var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
-    return new X509Certificate2(certificate.Export(X509ContentType.Pfx));
-}

@@ -100,7 +100,7 @@ namespace Cloud_Gateway_Assistant.DATEVconnect
                 UseDefaultCredentials = false,
                 UseProxy = false,
 				
-				// Optional: Zertifikatsvalidierung anpassen, falls DATEVconnect ein eigenes/gebundles Zertifikat verwendet.
+				// Das Serverzertifikat muss gültig und dem Rechner vertrauenswürdig sein; der Callback protokolliert das Ergebnis.
                 ClientCertificateOptions = ClientCertificateOption.Manual,
 				
             };
@@ -108,7 +108,7 @@ namespace Cloud_Gateway_Assistant.DATEVconnect
 			handler.ServerCertificateCustomValidationCallback = (_, cert, chain, errors) =>
 				{
 					_logger.WriteToFile($"TLS-Zertifikatsprüfung: Subject={cert?.Subject}, Errors={errors}");
-					return true;
+					return errors == SslPolicyErrors.None;
 				};
 
             return handler;
