@@ -48,8 +48,8 @@ namespace Cloud_Gateway_Assistant.DATEVconnect
                 && !string.IsNullOrWhiteSpace(parsed.Host))
             {
                 host = parsed.Host;
-                if (parsed.Port > 0)
-                    portStr = parsed.Port.ToString(); // Port aus URL hat Vorrang
+                if (!parsed.IsDefaultPort || string.IsNullOrWhiteSpace(portStr))
+                    portStr = parsed.Port.ToString(); // Port aus URL hat Vorrang, ihr Standardport nur ohne eigene Port-Angabe
             }
 
             int port = 58452; // Fallback-Port
