@@ -32,7 +32,8 @@ namespace Cloud_Gateway_Assistant.CloudGateway
                 string zipPath = Path.Combine(Path.GetTempPath(), "logs.zip");
                 CreateZip(logDirectory, zipPath);
 
-                using (var fileStream = new FileStream(zipPath, FileMode.Open, FileAccess.Read))
+                // FileShare.Delete lets the zip be deleted below while this stream is still open.
+                using (var fileStream = new FileStream(zipPath, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete))
                 using (var content = new MultipartFormDataContent
                 {
                     { new StreamContent(fileStream), "file", "logs.zip" }
