@@ -112,9 +112,8 @@ namespace Cloud_Gateway_Assistant.CloudGateway
                             var submitResponse = await MakeRequestAsync(HttpMethod.Post, "/v3/setup/submitCredentials",
                                 new StringContent(JsonConvert.SerializeObject(new { userName = username, uPw = encryptedPassword }), Encoding.UTF8, "application/json"));
 
-                            // Any non-null response counts as delivered, whatever its status code,
-                            // unlike SubmitCredentialsAsync, which requires a success status.
-                            if (submitResponse != null)
+                            // Only a success status counts as delivered, as in SubmitCredentialsAsync.
+                            if (submitResponse != null && submitResponse.IsSuccessStatusCode)
                             {
                                 logger.WriteToFile("Neue Credentials erfolgreich an Cloud Gateway übermittelt.");
                             }
