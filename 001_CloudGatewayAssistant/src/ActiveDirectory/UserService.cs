@@ -81,7 +81,7 @@ namespace Cloud_Gateway_Assistant.ActiveDirectory
         
         public ADUser FindOneByName(string username)
         {
-            var user = FindUserPrincipal(username);
+            using var user = FindUserPrincipal(username);
             return user != null ? GetADUserFromPrincipal(user) : null;
         }
 
@@ -91,7 +91,8 @@ namespace Cloud_Gateway_Assistant.ActiveDirectory
 
             // Refuses to overwrite an existing account. Passwords are updated through
             // UpdatePassword instead.
-            if (FindUserPrincipal(name) != null)
+            using var existingUser = FindUserPrincipal(name);
+            if (existingUser != null)
             {
                 _logger.WriteToFile($"FEHLER: Benutzer {name} existiert bereits.");
                 return false;
@@ -217,7 +218,8 @@ namespace Cloud_Gateway_Assistant.ActiveDirectory
             {
                 _logger.WriteToFile($"Versuche Gruppenabruf über DirectorySearcher für {user.SamAccountName}...");
 
-                using (var searcher = new DirectorySearcher(new DirectoryEntry($"LDAP://{Environment.UserDomainName}")))
+                using (var searchRoot = new DirectoryEntry($"LDAP://{Environment.UserDomainName}"))
+                using (var searcher = new DirectorySearcher(searchRoot))
                 {
                     // The value is escaped so that characters such as '*' or '(' in the name
                     // cannot change the filter.

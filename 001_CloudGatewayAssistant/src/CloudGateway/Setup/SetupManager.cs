@@ -506,7 +506,7 @@ public class SetupManager
         try
         {
             // Aktuelle Domäne des Rechners holen
-            var currentUser = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain();
+            using var currentUser = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain();
 
             // Builds a UPN "name@domain". If there is no domain, or the lookup throws, the bare
             // name is returned instead.
