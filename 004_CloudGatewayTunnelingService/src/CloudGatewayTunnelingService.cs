@@ -4,6 +4,7 @@ using Cloud_Gateway_Assistant.CloudGateway;
 using Cloud_Gateway_Assistant.SSHTunnel;
 using Cloud_Gateway_Assistant;
 using Renci.SshNet;
+using Renci.SshNet.Common;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -33,8 +34,19 @@ public class CloudGatewayTunnelingService : BackgroundService
                 if (datevConnectTunnel?.IsConnected != true)
                 {
                     pelvelioLogger.WriteToFile("DATEVconnect API Tunnel not connected, trying to connect...");
-                    // A failed attempt may leave this null; the next pass one minute later tries
-                    // again.
+                    // The dropped client goes first, with its socket and forwarded port. A failed
+                    // attempt may leave this null; the next pass one minute later tries again.
+                    try
+                    {
+                        datevConnectTunnel?.Dispose();
+                    }
+                    catch (SshConnectionException)
+                    {
+                        // A dropped connection can't cancel its forward at the server; the forward
+                        // counts as stopped after that, so the second call releases the rest.
+                        datevConnectTunnel?.Dispose();
+                    }
+                    datevConnectTunnel = null;
                     datevConnectTunnel = await connectTunnel(TunnelType.DatevConnectProxy);
 
                     if (datevConnectTunnel?.IsConnected == true)
