@@ -78,6 +78,17 @@ public class AssistantTests
         var functional = await datevConnect.IsDATEVconnectFunctional();
         Assert.True(functional.ServiceExists && functional.ServiceIsRunning && functional.IsFunctional);
 
+        // The stand-in's certificate holds localhost and 127.0.0.1, not the IPv6 loopback.
+        ConfigManager.Instance.SetValue("localForwardAddress", "[::1]");
+        try
+        {
+            Assert.False(await datevConnect.IsDATEVconnectEchoCallSuccessful());
+        }
+        finally
+        {
+            ConfigManager.Instance.SetValue("localForwardAddress", "127.0.0.1");
+        }
+
         string serviceFile = Path.Combine("services", "Datev.Connect.Server");
         string command = File.ReadAllText(serviceFile);
         File.Delete(serviceFile);
