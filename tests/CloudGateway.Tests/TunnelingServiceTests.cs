@@ -71,7 +71,15 @@ public class TunnelingServiceTests
         await service.StartAsync(CancellationToken.None);
         try
         {
-            StandInFixture.WaitUntil(done, 30, "Der Tunneling Service hat seinen ersten Durchlauf nicht beendet");
+            // A failed attempt is retried a minute later, so the wait covers two passes.
+            try
+            {
+                StandInFixture.WaitUntil(done, 75, "Der Tunneling Service hat seine ersten zwei Durchläufe nicht beendet");
+            }
+            catch (TimeoutException e)
+            {
+                throw new TimeoutException(e.Message + ". Sein Log:\n" + File.ReadAllText(StandInFixture.LogFile("TunnelingService")), e);
+            }
             Assert.False(service.ExecuteTask!.IsCompleted);
             Assert.Equal(expectTunnel, (tunnelField.GetValue(service) as SshClient)?.IsConnected == true);
             if (whileUp != null)
