@@ -19,7 +19,7 @@ api_key=Test-API-Key-1
 dotnet build "$root/CloudGateway.slnx" -nologo -v q "-clp:ErrorsOnly;NoSummary"
 rm -rf "$run"
 mkdir -p "$run/services/pids"
-cp -r "$root/002_CloudGatewayMonitorService/bin/Debug/net8.0/." "$root/004_CloudGatewayTunnelingService/bin/Debug/net8.0/." "$run/"
+cp -r "$root/CloudGatewayMonitorService/bin/Debug/net8.0/." "$root/CloudGatewayTunnelingService/bin/Debug/net8.0/." "$run/"
 cp "$root/stubs/Updater.exe" "$run/"
 cd "$run"
 

@@ -67,7 +67,7 @@ public sealed class StandInFixture : IDisposable
 
         Directory.CreateDirectory("services");
         WriteService("Datev.Connect.Server", $"exec dotnet \"{StandInDll("DatevConnectStandIn")}\" --urls https://localhost:{DatevConnectPort} --currentUserIsAdmin true");
-        WriteService("CloudGatewayTunnelingService", $"exec dotnet \"{Path.Combine(RepoRoot, "004_CloudGatewayTunnelingService", "bin", BuildConfiguration, "net8.0", "Cloud Gateway Tunneling Service.dll")}\"");
+        WriteService("CloudGatewayTunnelingService", $"exec dotnet \"{Path.Combine(RepoRoot, "CloudGatewayTunnelingService", "bin", BuildConfiguration, "net8.0", "Cloud Gateway Tunneling Service.dll")}\"");
 
         // DATEVconnect runs from the start, as the Windows service does.
         if (!new DATEVconnectService().RestartDATEVconnectService())
