@@ -31,8 +31,7 @@ public class SetupManager
     {
         
         var infoWindow = new InfoWindow { Owner = owner };
-        var infoResult = infoWindow.ShowDialog();
-        if (infoResult != true) 
+        if (infoWindow.ShowDialog() != true) 
             return;
         
         // The name and password are passed by ref later. They may be replaced by manually entered
@@ -204,13 +203,11 @@ public class SetupManager
     /// </summary>
     private void RestartCloudGatewayConnectionService()
     {
-        var cloudGatewayManager = new CloudGatewayManager();
-
         // Dienst neu starten
-        cloudGatewayManager.RestartCloudGatewayService();
+        _cloudGatewayManager.RestartCloudGatewayService();
         
         // Auch Monitor-Dienst neu starten
-        cloudGatewayManager.RestartCloudGatewayMonitorService();
+        _cloudGatewayManager.RestartCloudGatewayMonitorService();
     }
     
 
@@ -223,8 +220,6 @@ public class SetupManager
         // Solange DATEVconnect nicht funktioniert, wird der Nutzer
         // dazu aufgefordert, die Endpunktangaben händisch abzuschicken.
 
-        DATEVconnectService datevConnectService = new DATEVconnectService();
-        
         // Loops until DATEVconnect works or the user cancels. Each manual endpoint entry is
         // written to the config and reloaded before the next check.
         while (true)
@@ -506,11 +501,11 @@ public class SetupManager
         try
         {
             // Aktuelle Domäne des Rechners holen
-            using var currentUser = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain();
+            using var currentDomain = System.DirectoryServices.ActiveDirectory.Domain.GetCurrentDomain();
 
             // Builds a UPN "name@domain". If there is no domain, or the lookup throws, the bare
             // name is returned instead.
-            string? domain = ((System.DirectoryServices.ActiveDirectory.ActiveDirectoryPartition)currentUser).Name;
+            string? domain = currentDomain.Name;
              // Zusammensetzen des vollständigen UPN
             if (!string.IsNullOrEmpty(domain))
             {
