@@ -45,9 +45,9 @@ namespace Cloud_Gateway_Assistant
                 return false;
             }
             CloudGatewayStatus cloudGatewayStatus = new CloudGatewayStatus();
-            Cloud_Gateway_Assistant.CloudGateway.CloudGatewayStatusResponse result = await cloudGatewayStatus.GetStatusAsync();
+            CloudGatewayStatusResponse result = await cloudGatewayStatus.GetStatusAsync();
             
-            return result.HttpCode == 401 ? false : true;
+            return result.HttpCode != 401;
 
         }
     }

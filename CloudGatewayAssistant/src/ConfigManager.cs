@@ -1,7 +1,6 @@
 using System;
 using System.Configuration;
 using System.IO;
-using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -122,13 +121,9 @@ namespace Cloud_Gateway_Assistant
             {
                 try
                 {
-                    // 1. Datei speichern und Cache zurücksetzen
+                    // Datei speichern und Cache zurücksetzen
                     _config.Save(ConfigurationSaveMode.Modified);
                     System.Configuration.ConfigurationManager.RefreshSection("appSettings");
-
-                    // 2. Gespeicherte Einstellungen zusammenfassen
-                    KeyValueConfigurationCollection settingsCopy = _config.AppSettings.Settings;
-                    string setupText = string.Join(", ", settingsCopy.AllKeys.Select(k => $"{k}: {settingsCopy[k]!.Value}"));
                     return true;
                 }
                 catch (ConfigurationErrorsException ex)

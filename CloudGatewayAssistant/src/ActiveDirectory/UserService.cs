@@ -231,8 +231,7 @@ namespace Cloud_Gateway_Assistant.ActiveDirectory
                     {
                         foreach (var groupDN in result.Properties["memberOf"])
                         {
-                            string groupName = groupDN.ToString();
-                            groups.Add(groupName);
+                            groups.Add(groupDN.ToString());
                         }
 
                         _logger.WriteToFile($"DirectorySearcher erfolgreich - {groups.Count} Gruppen gefunden.");

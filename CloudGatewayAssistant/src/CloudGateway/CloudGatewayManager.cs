@@ -30,10 +30,7 @@ namespace Cloud_Gateway_Assistant.CloudGateway
             // on a new instance.
             var apiKey = ConfigManager.Instance.GetValue("apiKey");
 
-            // This local handler builds the client; the proxyManager field is a separate instance.
-            var proxyManager = new ProxyManager();
-            var proxyClientHandler = proxyManager.GetHttpClientHandler();
-            httpClient = new HttpClient(proxyClientHandler)
+            httpClient = new HttpClient(proxyManager.GetHttpClientHandler())
             {
                 BaseAddress = new Uri(ConfigManager.Instance.GetValue("apiBaseUrl") ?? BaseUrl)
             };
