@@ -97,7 +97,7 @@ public class CloudGatewayTunnelingService : BackgroundService
     {
         pelvelioLogger.WriteToFile("Getting Tunnel Parameters for Tunnel...");
         var tunnelManager = new CloudGatewayTunnelManager();
-        CloudGatewayTunnelConnectionParameter? tunnelSettings = null;
+        CloudGatewayTunnelConnectionParameter? tunnelParameter = null;
         int localPort = 0;
         // Default forward target; the DATEVconnect case replaces it with the address from the
         // gateway.
@@ -107,50 +107,48 @@ public class CloudGatewayTunnelingService : BackgroundService
         switch(type)
         {
             case TunnelType.SqlProxy:
-                tunnelSettings = await tunnelManager.GetSqlTunnelParametersAsync();
+                tunnelParameter = await tunnelManager.GetSqlTunnelParametersAsync();
                 localPort = 58458;
                 break;
             case TunnelType.DatevConnectProxy:
-                tunnelSettings = await tunnelManager.GetHttpTunnelParametersAsync();
+                tunnelParameter = await tunnelManager.GetHttpTunnelParametersAsync();
                 localPort = await tunnelManager.GetHttpTunnelLocalForwardPort();
                 localHost = await tunnelManager.GetHttpTunnelLocalForwardAddress();
                 break;
-        };
+        }
 
        
 
-        if (tunnelSettings == null)
+        if (tunnelParameter == null)
         {
             pelvelioLogger.WriteToFile("Error, could not retrieve Connection Settings...");
             return null;
         }
 
-        var connectionParameter = new SshTunnelSettings()
+        var sshTunnelSettings = new SshTunnelSettings()
         {
-            Host = tunnelSettings.PublicIp,
-            Port = tunnelSettings.ConnectionPort,
-            Username = tunnelSettings.Username,
-            Password = tunnelSettings.Password,
+            Host = tunnelParameter.PublicIp,
+            Port = tunnelParameter.ConnectionPort,
+            Username = tunnelParameter.Username,
+            Password = tunnelParameter.Password,
             LocalPort = localPort,
-            RemotePort = tunnelSettings.Port,
+            RemotePort = tunnelParameter.Port,
             ForwardingHost = localHost
         };
 
         pelvelioLogger.WriteToFile($"Local Port: {localPort}");
         pelvelioLogger.WriteToFile($"Local Host: {localHost}");
 
-        pelvelioLogger.WriteToFile($"Got Connection Settings. Port on Remote: {tunnelSettings.Port}");
+        pelvelioLogger.WriteToFile($"Got Connection Settings. Port on Remote: {tunnelParameter.Port}");
 
         if (localHost != "127.0.0.1")
         {
-            string message = "Remote Host for DATEVconnect specified: " + localHost + ", Port: " + localPort.ToString();
+            string message = "Remote Host for DATEVconnect specified: " + localHost + ", Port: " + localPort;
             await _cloudGatewayStatus.SendClientLogEntryAsync(message);
         }
 
         var manager = new SshTunnelManager();
-        SshClient? tunnel = manager.CreateSshTunnel(connectionParameter);
-
-        return tunnel;
+        return manager.CreateSshTunnel(sshTunnelSettings);
     }
 
     
