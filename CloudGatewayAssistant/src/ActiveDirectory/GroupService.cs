@@ -11,12 +11,11 @@ namespace Cloud_Gateway_Assistant.ActiveDirectory
     {
         // PrincipalContext ist der Einstiegspunkt für die Active-Directory-Verwaltung
         private readonly PrincipalContext _context;
+        private readonly Logger _logger = new Logger();
+
         /// <summary>
         /// The domain context is bound to the machine's current domain.
         /// </summary>
-        private readonly Logger _logger = new Logger();
-
-        
         public GroupService()
         {
             // ContextType.Domain legt fest, daß wir in einem Domänensteuerungs-Kontext arbeiten
